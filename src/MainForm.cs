@@ -12,7 +12,7 @@ namespace ValriRex
 {
     public class MainForm : Form
     {
-        private const string BASE_URL = "https://dl.game-server.example/update/";
+        private readonly string BASE_URL = Environment.GetEnvironmentVariable("UPDATE_BASE_URL") ?? "https://dl.game-server.example/update/";
         private const string DOWNLOAD_DIR = "downloads";
         private const int LOCAL_VERSION_DEFAULT = 0;
 
