@@ -3,12 +3,13 @@
 # and starts the launcher in a new empty client folder against it.
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet build src
+dotnet build src && dotnet build stubs/l2
 sample=$(mktemp -d) client=$(mktemp -d)
 echo 1 > "$sample/version.txt"
 echo "launcher sample" > "$sample/readme.txt"
-mkdir "$sample/data"
+mkdir "$sample/data" "$sample/system"
 echo "sample data" > "$sample/data/notice.txt"
+cp stubs/l2/bin/Debug/net48/l2.exe "$sample/system/"
 python3 stubs/update-server.py "$sample" 8000 &
 trap 'kill $!' EXIT
 sleep 1

@@ -141,5 +141,21 @@ namespace ValriRex.Tests
                 Assert.Equal("최신 상태입니다.", Status(form));
             Assert.False(File.Exists(Path.Combine(AppDir, "a.txt")));
         }
+
+        [Fact]
+        public void StartGame_StartsClientAndCloses()
+        {
+            Directory.CreateDirectory(Path.Combine(AppDir, "system"));
+            File.Copy(Path.Combine(AppDir, "l2.exe"), Path.Combine(AppDir, "system", "l2.exe"));
+            FreePort();
+            MainForm form = Open();
+            Find(form, "게임 시작").PerformClick();
+            Assert.True(form.IsDisposed);
+
+            string log = Path.Combine(AppDir, "system", "l2.log");
+            for (int i = 0; i < 300 && !File.Exists(log); i++) Thread.Sleep(100);
+            Thread.Sleep(200);
+            Assert.Equal("args: IP=l2.game-server.example\ncwd: " + Path.Combine(AppDir, "system") + "\n", File.ReadAllText(log));
+        }
     }
 }
