@@ -29,7 +29,7 @@ namespace ValriRex.Tests
                 File.Delete(Path.Combine(AppDir, p));
         }
 
-        private static int FreePort()
+        private static int PointAtFreePort()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -52,7 +52,7 @@ namespace ValriRex.Tests
                 File.WriteAllText(p, pathsAndTexts[i + 1]);
             }
             if (server != null) return;
-            int port = FreePort();
+            int port = PointAtFreePort();
             string script = Path.GetFullPath(Path.Combine(AppDir, "../../../../stubs/update-server.py"));
             server = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" \"" + serverDir + "\" " + port) { UseShellExecute = false });
             for (int i = 0; i < 100; i++)
@@ -98,7 +98,7 @@ namespace ValriRex.Tests
         [Fact]
         public void Failure_ReportsAndLeavesVersionIni()
         {
-            FreePort();
+            PointAtFreePort();
             using (MainForm form = Open())
                 Assert.StartsWith("업데이트 확인 실패:", Status(form));
             Assert.False(File.Exists(Path.Combine(AppDir, "version.ini")));
@@ -147,7 +147,7 @@ namespace ValriRex.Tests
         {
             Directory.CreateDirectory(Path.Combine(AppDir, "system"));
             File.Copy(Path.Combine(AppDir, "l2.exe"), Path.Combine(AppDir, "system", "l2.exe"));
-            FreePort();
+            PointAtFreePort();
             MainForm form = Open();
             Find(form, "게임 시작").PerformClick();
             Assert.True(form.IsDisposed);
