@@ -108,6 +108,13 @@ namespace ValriRex.Tests
             using (MainForm form = Open())
                 Assert.StartsWith("업데이트 확인 실패:", Status(form));
             Assert.Equal("1", File.ReadAllText(Path.Combine(AppDir, "version.ini"), Encoding.Unicode));
+
+            // A folder where data/b.txt goes makes that file fail: it shows, and version.ini stays.
+            Directory.CreateDirectory(Path.Combine(AppDir, "data", "b.txt"));
+            Serve("version.txt", "2", "data/b.txt", "second");
+            using (MainForm form = Open())
+                Assert.StartsWith("실패: data", Status(form));
+            Assert.Equal("1", File.ReadAllText(Path.Combine(AppDir, "version.ini"), Encoding.Unicode));
         }
 
         [Fact]
