@@ -227,12 +227,17 @@ namespace ValriRex
                                 }
                                 string dir = Path.GetDirectoryName(local2);
                                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
-                                if (File.Exists(local2)) File.Delete(local2);
-                                // Entries carry their path relative to the client folder, so the
-                                // zip is unpacked into the client root rather than into dir.
-                                // Extraction throws if a target file already exists, which is why
-                                // the old copy is deleted just before.
-                                System.IO.Compression.ZipFile.ExtractToDirectory(tmpFile, AppDir);
+                                // Entries carry their path relative to the client folder. The zip is
+                                // unpacked into a folder of its own first and then copied over the
+                                // client files, so a zip that fails to unpack leaves the old copies.
+                                string unpacked = Path.Combine(tmpRoot, done.ToString());
+                                System.IO.Compression.ZipFile.ExtractToDirectory(tmpFile, unpacked);
+                                foreach (string u in Directory.GetFiles(unpacked, "*", SearchOption.AllDirectories))
+                                {
+                                    string target = Path.Combine(AppDir, u.Substring(unpacked.Length + 1));
+                                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                                    File.Copy(u, target, true);
+                                }
                                 File.Delete(tmpFile);
                                 updated++;
                             }

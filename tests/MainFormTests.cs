@@ -25,7 +25,7 @@ namespace ValriRex.Tests
             if (server != null) { server.Kill(); server.WaitForExit(); }
             foreach (string p in new[] { serverDir, "downloads", "data", "system" }.Select(p => Path.Combine(AppDir, p)))
                 if (Directory.Exists(p)) Directory.Delete(p, true);
-            foreach (string p in new[] { "version.ini", "a.txt" })
+            foreach (string p in new[] { "version.ini", "a.txt", "data" })
                 File.Delete(Path.Combine(AppDir, p));
         }
 
@@ -109,8 +109,9 @@ namespace ValriRex.Tests
                 Assert.StartsWith("업데이트 확인 실패:", Status(form));
             Assert.Equal("1", File.ReadAllText(Path.Combine(AppDir, "version.ini"), Encoding.Unicode));
 
-            // A folder where data/b.txt goes makes that file fail: it shows, and version.ini stays.
-            Directory.CreateDirectory(Path.Combine(AppDir, "data", "b.txt"));
+            // A file named data where the folder goes makes data/b.txt fail: it shows, and
+            // version.ini stays.
+            File.WriteAllText(Path.Combine(AppDir, "data"), "");
             Serve("version.txt", "2", "data/b.txt", "second");
             using (MainForm form = Open())
                 Assert.StartsWith("실패: data", Status(form));
