@@ -54,7 +54,7 @@ namespace ValriRex
             btnRepair = new Button();
             btnRepair.Text = "파일 검사";
             btnRepair.SetBounds(20, 120, 200, 38);
-            btnRepair.Click += delegate { RunUpdate(); };
+            btnRepair.Click += delegate { RunUpdate(true); };
             this.Controls.Add(btnRepair);
 
             // The check runs on a pool thread so the form stays responsive. For this reason every
@@ -156,7 +156,7 @@ namespace ValriRex
             }
         }
 
-        private void RunUpdate()
+        private void RunUpdate(bool repair = false)
         {
             // The repair button can be pressed while the load-time check is still running; the
             // flag makes the second call return at once.
@@ -171,7 +171,8 @@ namespace ValriRex
                 // left unchanged.
                 webVersion = int.Parse(verTxt);
 
-                if (local < webVersion)
+                // 파일 검사 checks every file even when the local version is already current.
+                if (repair || local < webVersion)
                 {
                     SetStatus("업데이트 파일 확인 중...");
                     // Line endings are normalised first so CRLF, CR and LF lists all split the

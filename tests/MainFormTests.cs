@@ -129,14 +129,15 @@ namespace ValriRex.Tests
                 Assert.Equal("second", File.ReadAllText(Path.Combine(AppDir, "data", "b.txt")));
                 Assert.Equal("2", File.ReadAllText(Path.Combine(AppDir, "version.ini"), Encoding.Unicode));
 
+                // 파일 검사 at the same version repairs the broken file and leaves the other alone.
                 DateTime before = File.GetLastWriteTimeUtc(Path.Combine(AppDir, "data", "b.txt"));
-                Serve("version.txt", "3", "a.txt", "changed");
+                File.WriteAllText(Path.Combine(AppDir, "a.txt"), "broken");
                 Find(form, "파일 검사").PerformClick();
                 WaitForCheck(form);
                 Assert.Equal("최신 상태입니다. (갱신 1개)", Status(form));
-                Assert.Equal("changed", File.ReadAllText(Path.Combine(AppDir, "a.txt")));
+                Assert.Equal("first", File.ReadAllText(Path.Combine(AppDir, "a.txt")));
                 Assert.Equal(before, File.GetLastWriteTimeUtc(Path.Combine(AppDir, "data", "b.txt")));
-                Assert.Equal("3", File.ReadAllText(Path.Combine(AppDir, "version.ini"), Encoding.Unicode));
+                Assert.Equal("2", File.ReadAllText(Path.Combine(AppDir, "version.ini"), Encoding.Unicode));
             }
         }
 
