@@ -54,11 +54,11 @@ namespace ValriRex
             btnRepair = new Button();
             btnRepair.Text = "파일 검사";
             btnRepair.SetBounds(20, 120, 200, 38);
-            btnRepair.Click += delegate { RunUpdate(true); };
+            btnRepair.Click += delegate { System.Threading.ThreadPool.QueueUserWorkItem(delegate { RunUpdate(true); }); };
             this.Controls.Add(btnRepair);
 
-            // The check runs on a pool thread so the form stays responsive. For this reason every
-            // UI update goes through the Set* helpers.
+            // The check runs on a pool thread, here and for 파일 검사, so the form stays responsive.
+            // For this reason every UI update goes through the Set* helpers.
             this.Load += delegate { System.Threading.ThreadPool.QueueUserWorkItem(delegate { RunUpdate(); }); };
         }
 

@@ -73,12 +73,13 @@ namespace ValriRex.Tests
         }
 
         /// <summary>
-        /// Pumps the form's messages until the check has ended and 게임 시작 is enabled again.
+        /// Pumps the form's messages until the check has ended and 게임 시작 is enabled again. A
+        /// check started by 파일 검사 has ended once the status also differs from before.
         /// </summary>
-        private static void WaitForCheck(Form form)
+        private static void WaitForCheck(Form form, string before = null)
         {
             Button start = Find(form, "게임 시작");
-            for (int i = 0; i < 600 && !start.Enabled; i++) { Application.DoEvents(); Thread.Sleep(50); }
+            for (int i = 0; i < 600 && (!start.Enabled || Status(form) == before); i++) { Application.DoEvents(); Thread.Sleep(50); }
             Assert.True(start.Enabled);
         }
 
@@ -133,7 +134,9 @@ namespace ValriRex.Tests
                 DateTime before = File.GetLastWriteTimeUtc(Path.Combine(AppDir, "data", "b.txt"));
                 File.WriteAllText(Path.Combine(AppDir, "a.txt"), "broken");
                 Find(form, "파일 검사").PerformClick();
-                WaitForCheck(form);
+                // The check runs on a pool thread, so the click returns before the status changes.
+                Assert.Equal("최신 상태입니다. (갱신 2개)", Status(form));
+                WaitForCheck(form, "최신 상태입니다. (갱신 2개)");
                 Assert.Equal("최신 상태입니다. (갱신 1개)", Status(form));
                 Assert.Equal("first", File.ReadAllText(Path.Combine(AppDir, "a.txt")));
                 Assert.Equal(before, File.GetLastWriteTimeUtc(Path.Combine(AppDir, "data", "b.txt")));
