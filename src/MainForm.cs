@@ -183,7 +183,8 @@ namespace ValriRex
                     string[] files = lines.ToArray();
 
                     int total = files.Length;
-                    int done = 0, updated = 0, failed = 0;
+                    int done = 0, updated = 0;
+                    string failure = null;
                     string tmpRoot = Path.Combine(AppDir, DOWNLOAD_DIR);
                     // Clears leftovers from an earlier interrupted run so each temp file starts
                     // fresh.
@@ -244,8 +245,8 @@ namespace ValriRex
                             }
                             catch (Exception ex)
                             {
-                                SetStatus("실패: " + rel + " (" + ex.Message + ")");
-                                failed++;
+                                failure = "실패: " + rel + " (" + ex.Message + ")";
+                                SetStatus(failure);
                             }
                         }
                         done++;
@@ -254,13 +255,11 @@ namespace ValriRex
 
                     if (Directory.Exists(tmpRoot)) Directory.Delete(tmpRoot, true);
                     // Written in the same UTF-16 encoding that ReadLocalVersion reads. After a failed
-                    // file it is left as it was, and the failure stays on screen, so the next run
+                    // file it is left as it was, and the last failure is shown, so the next run
                     // checks the files again.
-                    if (failed == 0)
-                    {
+                    if (failure == null)
                         File.WriteAllText(Path.Combine(AppDir, "version.ini"), webVersion.ToString(), Encoding.Unicode);
-                        SetStatus("최신 상태입니다. (갱신 " + updated + "개)");
-                    }
+                    SetStatus(failure ?? "최신 상태입니다. (갱신 " + updated + "개)");
                 }
                 else
                 {

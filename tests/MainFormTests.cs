@@ -110,10 +110,10 @@ namespace ValriRex.Tests
                 Assert.StartsWith("업데이트 확인 실패:", Status(form));
             Assert.Equal("1", File.ReadAllText(Path.Combine(AppDir, "version.ini"), Encoding.Unicode));
 
-            // A file named data where the folder goes makes data/b.txt fail: it shows, and
-            // version.ini stays.
+            // A file named data where the folder goes makes data/b.txt fail: it still shows after
+            // the next file, and version.ini stays.
             File.WriteAllText(Path.Combine(AppDir, "data"), "");
-            Serve("version.txt", "2", "data/b.txt", "second");
+            Serve("version.txt", "2", "data/b.txt", "second", "system/c.txt", "third");
             using (MainForm form = Open())
                 Assert.StartsWith("실패: data", Status(form));
             Assert.Equal("1", File.ReadAllText(Path.Combine(AppDir, "version.ini"), Encoding.Unicode));
