@@ -227,8 +227,6 @@ namespace ValriRex
                                     wc.Headers.Add("User-Agent", "ValriRex/1.0");
                                     wc.DownloadFile(zipUrl, tmpFile);
                                 }
-                                string dir = Path.GetDirectoryName(local2);
-                                if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
                                 // Entries carry their path relative to the client folder. The zip is
                                 // unpacked into a folder of its own first and then copied over the
                                 // client files, so a zip that fails to unpack leaves the old copies.
