@@ -201,14 +201,14 @@ namespace ValriRex
                         // Sha256.
                         string wantHash = part[0].Trim().ToLower();
                         string rel = part[1].Trim().Replace('/', '\\');
-                        string local2 = Path.Combine(AppDir, rel);
-                        if (!IsInsideFolder(AppDir, local2)) { done++; continue; }
+                        string localFile = Path.Combine(AppDir, rel);
+                        if (!IsInsideFolder(AppDir, localFile)) { done++; continue; }
 
                         bool need = true;
-                        if (File.Exists(local2))
+                        if (File.Exists(localFile))
                         {
                             // An unreadable local file is treated as changed and downloaded again.
-                            try { need = Sha256(local2) != wantHash; }
+                            try { need = Sha256(localFile) != wantHash; }
                             catch { need = true; }
                         }
 
