@@ -110,11 +110,11 @@ namespace ValriRex
             {
                 string txt = File.ReadAllText(p, Encoding.Unicode).Trim();
                 int v;
-                return int.TryParse(txt, out v) ? v : 0;
+                return int.TryParse(txt, out v) ? v : LOCAL_VERSION_DEFAULT;
             }
             catch
             {
-                return 0;
+                return LOCAL_VERSION_DEFAULT;
             }
         }
 
