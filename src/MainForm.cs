@@ -180,9 +180,8 @@ namespace ValriRex
                     string list = DownloadText(BASE_URL + "filelist.txt").Replace("\r\n", "\n").Replace('\r', '\n');
                     List<string> lines = new List<string>();
                     foreach (string l in list.Split('\n')) if (l.Trim().Length > 0) lines.Add(l);
-                    string[] files = lines.ToArray();
 
-                    int total = files.Length;
+                    int total = lines.Count;
                     int done = 0, updated = 0;
                     string failure = null;
                     string tmpRoot = Path.Combine(AppDir, DOWNLOAD_DIR);
@@ -191,7 +190,7 @@ namespace ValriRex
                     if (Directory.Exists(tmpRoot)) Directory.Delete(tmpRoot, true);
                     Directory.CreateDirectory(tmpRoot);
 
-                    foreach (string f in files)
+                    foreach (string f in lines)
                     {
                         string[] part = f.Split('\t');
                         // Malformed or out-of-folder lines still count as done so the bar can
